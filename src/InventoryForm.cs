@@ -398,7 +398,7 @@ internal sealed class InventoryForm : Form
                     continue;
                 long total = drive.TotalSize, free = drive.TotalFreeSpace;
                 if (total > 0 && free >= 0 && free <= total)
-                    disks.Add(new DiskSpace { drive = drive.Name.Substring(0, 2).ToUpperInvariant(), total_bytes = total, free_bytes = free });
+                    disks.Add(new DiskSpace { drive = drive.Name.TrimEnd('\\').ToUpperInvariant(), total_bytes = total, free_bytes = free });
             }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
