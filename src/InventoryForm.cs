@@ -613,7 +613,7 @@ internal sealed class InventoryForm : Form
             // with its status code. The client lives only for this single request.
             using (HttpClientHandler handler = new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })
             using (HttpClient client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(20) })
-            using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, Endpoint))
+            using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, Environment.GetEnvironmentVariable("INVENTORY_ENDPOINT") ?? Endpoint))
             {
                 request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", receipt);
                 // Serialize throws if the JSON exceeds MaxPayload characters; the general catch

@@ -1,10 +1,17 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -102,6 +109,106 @@ public class InventoryFormTests
         finally { Registry.LocalMachine.DeleteSubKeyTree(key); }
     }
 
+    [Fact]
+    public void SendPostsTheInventoryAndTheReceiptClosesTheWindow()
+    {
+        using (Service service = new Service())
+        using (Form form = NewForm())
+        {
+            Guid id = Guid.NewGuid();
+            Fill(form, "Abc123Def4");
+            ((Dictionary<string, CheckBox>)Get(form, "accessoryOptions"))["double_monitor"].Checked = true;
+            ((Dictionary<string, CheckBox>)Get(form, "accessoryOptions"))["wireless_keyboard_mouse"].Checked = true;
+            FormType.GetField("equipmentPhoto", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, Call(null, "ReadEquipmentPhoto", DrawImage(400, 300)));
+            service.Reply(HttpStatusCode.Accepted, "{\"receipt\":\"" + id + "\"}");
+            Click(form);
+
+            Assert.Equal("Bearer Abc123Def4", service.Authorizations.Single());
+            Dictionary<string, object> posted = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(service.Bodies.Single());
+            Assert.Equal("Anna Puig", posted["assigned_user"]);
+            Assert.Equal("Secretaria", posted["location"]);
+            Assert.Equal("Sobretaula", posted["computer_type"]);
+            Assert.Equal(new object[] { "double_monitor", "wireless_keyboard_mouse" }, (IEnumerable)posted["accessory_options"]);
+            Assert.Equal(0xFF, Convert.FromBase64String((string)posted["photo_jpeg"])[0]);
+            Assert.Equal("Test CPU", posted["processor"]);
+            Assert.Contains(id.ToString(), Texts(form));
+            Assert.Equal("Tanca", ((Button)Get(form, "send")).Text);
+            ((Button)Get(form, "send")).PerformClick();
+            Assert.False(form.Visible);
+        }
+    }
+
+    [Fact]
+    public void SendStopsAtAFailedCheckAndReportsRefusedReplies()
+    {
+        using (Service service = new Service())
+        using (Form form = NewForm())
+        {
+            Fill(form, "Abc123Def4");
+            ((TextBox)Get(form, "office")).Text = " ";
+            Assert.Equal(1, Click(form));
+            Assert.Empty(service.Bodies);
+            Assert.Equal("Escriu l’oficina o el departament.", ((Label)Get(form, "status")).Text);
+
+            ((TextBox)Get(form, "office")).Text = "Secretaria";
+            service.Reply(HttpStatusCode.Unauthorized, "");
+            Assert.Equal(1, Click(form));
+            Assert.StartsWith("Mejà no ha acceptat el codi.", ((Label)Get(form, "status")).Text);
+
+            service.Reply(HttpStatusCode.Accepted, "{\"receipt\":\"R-1\"}");
+            Assert.Equal(1, Click(form));
+            Assert.StartsWith("No s’ha pogut confirmar la connexió", ((Label)Get(form, "status")).Text);
+            Assert.Equal(new[] { "Envia a Mejà Assistència", "True" }, new[] { ((Button)Get(form, "send")).Text, ((Button)Get(form, "send")).Enabled.ToString() });
+            Assert.Equal(2, service.Bodies.Count);
+        }
+    }
+
+    /// <summary>Shows the form as Main does, waits for its collection, and fills the inputs.</summary>
+    private static void Fill(Form form, string code)
+    {
+        form.Show();
+        Pump(() => ((Button)Get(form, "send")).Enabled);
+        ((TextBox)Get(form, "person")).Text = "Anna Puig";
+        ((TextBox)Get(form, "office")).Text = "Secretaria";
+        ((ComboBox)Get(form, "type")).SelectedIndex = 1;
+        ((TextBox)Get(form, "code")).Text = code;
+    }
+
+    /// <summary>Clicks send, closes each notice box it opens, and returns how many it closed.</summary>
+    private static int Click(Form form)
+    {
+        int notices = 0;
+        using (System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 50 })
+        {
+            closer.Tick += delegate
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(open => open != form).ToList())
+                {
+                    box.Close();
+                    notices++;
+                }
+            };
+            closer.Start();
+            Button send = (Button)Get(form, "send");
+            send.PerformClick();
+            Pump(() => send.Enabled);
+            Pump(() => Application.OpenForms.Count == 1);
+        }
+        return notices;
+    }
+
+    private static void Pump(Func<bool> done)
+    {
+        for (DateTime end = DateTime.Now.AddSeconds(30); !done() && DateTime.Now < end; Thread.Sleep(10))
+            Application.DoEvents();
+        Assert.True(done());
+    }
+
+    private static IEnumerable<string> Texts(Control parent)
+    {
+        return parent.Controls.Cast<Control>().SelectMany(child => new[] { child.Text }.Concat(Texts(child)));
+    }
+
     private static Form NewForm() { return (Form)Activator.CreateInstance(FormType, true); }
 
     private static object Get(object target, string field) { return FormType.GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target); }
@@ -134,5 +241,49 @@ public class InventoryFormTests
         program.SetValue("DisplayName", name);
         program.SetValue("DisplayVersion", version);
         return program;
+    }
+
+    /// <summary>The inventory service on 127.0.0.1, answering each request with the reply set last.</summary>
+    private sealed class Service : IDisposable
+    {
+        private readonly HttpListener listener = new HttpListener();
+        private HttpStatusCode status;
+        private string reply;
+        public readonly List<string> Bodies = new List<string>(), Authorizations = new List<string>();
+
+        public Service()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/api/inventory-collection/submit-production";
+            free.Stop();
+            listener.Prefixes.Add(url.Substring(0, url.IndexOf("/api/") + 1));
+            listener.Start();
+            Environment.SetEnvironmentVariable("INVENTORY_ENDPOINT", url);
+            Task.Run(() => Serve());
+        }
+
+        public void Reply(HttpStatusCode status, string reply) { this.status = status; this.reply = reply; }
+
+        private void Serve()
+        {
+            try
+            {
+                while (true)
+                {
+                    HttpListenerContext context = listener.GetContext();
+                    using (StreamReader body = new StreamReader(context.Request.InputStream))
+                        Bodies.Add(body.ReadToEnd());
+                    Authorizations.Add(context.Request.Headers["Authorization"]);
+                    context.Response.StatusCode = (int)status;
+                    byte[] content = Encoding.UTF8.GetBytes(reply);
+                    context.Response.OutputStream.Write(content, 0, content.Length);
+                    context.Response.Close();
+                }
+            }
+            catch (Exception) { }
+        }
+
+        public void Dispose() { listener.Close(); }
     }
 }
