@@ -92,10 +92,14 @@ internal static class Program
                 if (!root.TryGetProperty("accessory_options", out JsonElement options) || options.ValueKind != JsonValueKind.Array
                     || options.EnumerateArray().Any(option => option.ValueKind != JsonValueKind.String || !Accessories.Contains(option.GetString())))
                     return false;
-                if (!root.TryGetProperty("photo_jpeg", out JsonElement photo) || photo.ValueKind == JsonValueKind.Null)
-                    return photo.ValueKind == JsonValueKind.Null;
-                byte[] jpeg = photo.ValueKind == JsonValueKind.String ? Convert.FromBase64String(photo.GetString()) : null;
-                return jpeg != null && jpeg.Length > 2 && jpeg[0] == 0xFF && jpeg[1] == 0xD8;
+                if (!root.TryGetProperty("photo_jpeg", out JsonElement photo))
+                    return false;
+                if (photo.ValueKind == JsonValueKind.Null)
+                    return true;
+                if (photo.ValueKind != JsonValueKind.String)
+                    return false;
+                byte[] jpeg = Convert.FromBase64String(photo.GetString());
+                return jpeg.Length > 2 && jpeg[0] == 0xFF && jpeg[1] == 0xD8;
             }
         }
         catch (Exception e) when (e is JsonException || e is FormatException)

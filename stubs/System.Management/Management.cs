@@ -69,6 +69,7 @@ namespace System.Management
             foreach (string raw in File.ReadAllLines(path))
             {
                 string line = raw.Trim();
+                int equals = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]"))
                 {
                     current = null;
@@ -78,8 +79,8 @@ namespace System.Management
                         found.Add(new ManagementObject(current));
                     }
                 }
-                else if (current != null && line.IndexOf('=') > 0)
-                    current[line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (current != null && equals > 0)
+                    current[line.Substring(0, equals).Trim()] = line.Substring(equals + 1).Trim();
             }
             return new ManagementObjectCollection(found);
         }

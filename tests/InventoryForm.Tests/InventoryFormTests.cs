@@ -117,8 +117,8 @@ public class InventoryFormTests
         {
             Guid id = Guid.NewGuid();
             Fill(form, "Abc123Def4");
-            ((Dictionary<string, CheckBox>)Get(form, "accessoryOptions"))["double_monitor"].Checked = true;
-            ((Dictionary<string, CheckBox>)Get(form, "accessoryOptions"))["wireless_keyboard_mouse"].Checked = true;
+            Dictionary<string, CheckBox> options = (Dictionary<string, CheckBox>)Get(form, "accessoryOptions");
+            options["double_monitor"].Checked = options["wireless_keyboard_mouse"].Checked = true;
             FormType.GetField("equipmentPhoto", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, Call(null, "ReadEquipmentPhoto", DrawImage(400, 300)));
             service.Reply(HttpStatusCode.Accepted, "{\"receipt\":\"" + id + "\"}");
             Click(form);
@@ -255,11 +255,11 @@ public class InventoryFormTests
         {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/api/inventory-collection/submit-production";
+            string prefix = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
             free.Stop();
-            listener.Prefixes.Add(url.Substring(0, url.IndexOf("/api/") + 1));
+            listener.Prefixes.Add(prefix);
             listener.Start();
-            Environment.SetEnvironmentVariable("INVENTORY_ENDPOINT", url);
+            Environment.SetEnvironmentVariable("INVENTORY_ENDPOINT", prefix + "api/inventory-collection/submit-production");
             Task.Run(() => Serve());
         }
 
