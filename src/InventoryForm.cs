@@ -82,9 +82,8 @@ internal sealed class InventoryForm : Form
         // Controls.Add calls below is also the top-to-bottom order on screen; AutoScroll lets the
         // form shrink to MinimumSize.
         formLayout = new TableLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(18), ColumnCount = 1, GrowStyle = TableLayoutPanelGrowStyle.AddRows };
-        TableLayoutPanel layout = formLayout;
-        layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-        Controls.Add(layout);
+        formLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+        Controls.Add(formLayout);
 
         // Masked by default; the "show code" checkbox below toggles the masking in both
         // directions.
@@ -98,23 +97,23 @@ internal sealed class InventoryForm : Form
         status = new Label { AutoSize = true, MaximumSize = new Size(480, 0) };
         send = new Button { Text = "Envia a Mejà Assistència", AutoSize = true, Enabled = false, Anchor = AnchorStyles.Right, MinimumSize = new Size(218, 48), Margin = new Padding(3, 10, 3, 5), Padding = new Padding(14, 4, 14, 4) };
 
-        Add(layout, "Dades detectades en aquest ordinador", preview);
-        Add(layout, "Nom de l’usuari habitual (o «Equip compartit»)", person);
-        Add(layout, "Oficina o departament", office);
-        Add(layout, "Tipus d’ordinador", type);
-        layout.Controls.Add(new Label { Text = "Accessoris (opcional)", AutoSize = true });
-        AddAccessory(layout, "double_monitor", "Doble monitor");
-        AddAccessory(layout, "dual_monitor_stand", "Suport per a doble monitor");
-        AddAccessory(layout, "usb_monitor_dock", "Dock USB per connectar monitors");
-        AddAccessory(layout, "wireless_keyboard_mouse", "Teclat i ratolí sense fils");
-        Add(layout, "Altres accessoris", accessories);
-        AddPhotoPicker(layout);
-        Add(layout, "Codi temporal d’inventari", code);
+        Add(formLayout, "Dades detectades en aquest ordinador", preview);
+        Add(formLayout, "Nom de l’usuari habitual (o «Equip compartit»)", person);
+        Add(formLayout, "Oficina o departament", office);
+        Add(formLayout, "Tipus d’ordinador", type);
+        formLayout.Controls.Add(new Label { Text = "Accessoris (opcional)", AutoSize = true });
+        AddAccessory(formLayout, "double_monitor", "Doble monitor");
+        AddAccessory(formLayout, "dual_monitor_stand", "Suport per a doble monitor");
+        AddAccessory(formLayout, "usb_monitor_dock", "Dock USB per connectar monitors");
+        AddAccessory(formLayout, "wireless_keyboard_mouse", "Teclat i ratolí sense fils");
+        Add(formLayout, "Altres accessoris", accessories);
+        AddPhotoPicker(formLayout);
+        Add(formLayout, "Codi temporal d’inventari", code);
         code.AccessibleDescription = "Demana a Mejà el codi d’un sol ús de 10 lletres i números.";
-        layout.Controls.Add(new Label { Text = "Demana a Mejà el codi d’un sol ús de 10 lletres i números.", AutoSize = true, MaximumSize = new Size(445, 0), Margin = new Padding(3, 2, 3, 0) });
+        formLayout.Controls.Add(new Label { Text = "Demana a Mejà el codi d’un sol ús de 10 lletres i números.", AutoSize = true, MaximumSize = new Size(445, 0), Margin = new Padding(3, 2, 3, 0) });
         CheckBox showCode = new CheckBox { Text = "Mostra el codi", AutoSize = true };
         showCode.CheckedChanged += (s, a) => code.UseSystemPasswordChar = !showCode.Checked;
-        layout.Controls.Add(showCode);
+        formLayout.Controls.Add(showCode);
         send.Font = new Font(Font, FontStyle.Bold);
         // The custom black flat style is skipped in high-contrast mode, so the button keeps the
         // system colours there.
@@ -128,8 +127,8 @@ internal sealed class InventoryForm : Form
             send.BackColor = Color.Black;
             send.ForeColor = Color.White;
         }
-        layout.Controls.Add(send);
-        layout.Controls.Add(status);
+        formLayout.Controls.Add(send);
+        formLayout.Controls.Add(status);
         status.Text = "Llegint les dades de l’ordinador…";
         // Collect runs on a thread-pool thread, and the await resumes on the UI thread before
         // Describe and the control updates run. Any exception, including the invalid-hostname
