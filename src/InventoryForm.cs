@@ -507,10 +507,7 @@ internal sealed class InventoryForm : Form
         // shown instead; 5000 GB, for example, lies 16.7% from 6000 and 25% from 4000, so it is
         // shown as 4656.6 GiB.
         if (Math.Abs(nearest - decimalGigabytes) / decimalGigabytes > 0.08)
-        {
-            double detected = bytes / BytesPerGiB;
-            return detected.ToString("0.#") + " GiB";
-        }
+            return gib.ToString("0.#") + " GiB";
 
         return "≈" + (nearest >= 1000 ? (nearest / 1000.0).ToString("0.#") + " TB" : nearest + " GB");
     }
@@ -663,8 +660,7 @@ internal sealed class InventoryForm : Form
         formLayout.Hide();
         TableLayoutPanel result = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(24), ColumnCount = 1, GrowStyle = TableLayoutPanelGrowStyle.AddRows };
         result.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-        Label title = new Label { Text = "Gràcies per la col·laboració.", AutoSize = true, Font = new Font(Font.FontFamily, 15f, FontStyle.Bold) };
-        result.Controls.Add(title);
+        result.Controls.Add(new Label { Text = "Gràcies per la col·laboració.", AutoSize = true, Font = new Font(Font.FontFamily, 15f, FontStyle.Bold) });
         result.Controls.Add(new Label { Text = "Mejà ha rebut les dades. Estan pendents de revisió.", AutoSize = true, Margin = new Padding(3, 10, 3, 14) });
         Add(result, "Referència de recepció", new TextBox { Text = id.ToString(), ReadOnly = true });
         formLayout.Controls.Remove(send);
