@@ -519,7 +519,7 @@ internal sealed class InventoryForm : Form
         // aborts the whole collection, and the Shown handler then shows its error message.
         if (!Regex.IsMatch(host, @"\A[A-Za-z0-9][A-Za-z0-9-]{0,62}\z"))
             throw new InvalidOperationException();
-        string[] fields = ReadWmi("Win32_ComputerSystem", "Manufacturer", "Model", "TotalPhysicalMemory");
+        string[] computerSystem = ReadWmi("Win32_ComputerSystem", "Manufacturer", "Model", "TotalPhysicalMemory");
         string[] serial = ReadWmi("Win32_BIOS", "SerialNumber");
         string[] uuid = ReadWmi("Win32_ComputerSystemProduct", "UUID");
         string[] processor = ReadWmi("Win32_Processor", "Name");
@@ -529,7 +529,7 @@ internal sealed class InventoryForm : Form
         double memory; Guid parsedUuid;
         // The byte count is kept as GiB to two decimals; for example 16976000000 bytes gives
         // 15.81, and ram_gb below rounds that to 16, with a minimum of 1.
-        double? detectedRam = double.TryParse(fields[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out memory) && memory > 0 ? (double?)Math.Round(memory / BytesPerGiB, 2) : null;
+        double? detectedRam = double.TryParse(computerSystem[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out memory) && memory > 0 ? (double?)Math.Round(memory / BytesPerGiB, 2) : null;
         List<string> graphics = new List<string>();
         // Up to 32 adapters are read, and duplicate names are listed once.
         foreach (string[] card in ReadWmiRows("Win32_VideoController", 32, "Name"))
@@ -549,7 +549,7 @@ internal sealed class InventoryForm : Form
         // always present in the request.
         return new Dictionary<string, object>
         {
-            { "collector_version", "1.2.0" }, { "hostname", host }, { "brand", fields[0] }, { "model", fields[1] }, { "serial_number", serial[0] }, { "hardware_uuid", Guid.TryParse(uuid[0], out parsedUuid) ? parsedUuid.ToString() : null }, { "processor", processor[0] }, { "ram_gb", detectedRam.HasValue ? (object)Math.Max(1, Math.Round(detectedRam.Value, MidpointRounding.AwayFromZero)) : null }, { "detected_ram_gib", detectedRam }, { "storage", storage }, { "operating_system", Clean(string.Join(" ", operatingSystem[0], operatingSystem[1])) }, { "first_windows_install_on", firstInstalledOn.HasValue ? firstInstalledOn.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null }, { "windows_install_on", installedOn.HasValue ? installedOn.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null }, { "graphics", graphics }, { "disks", disks }, { "installed_software", software }, { "software_truncated", softwareTruncated }
+            { "collector_version", "1.2.0" }, { "hostname", host }, { "brand", computerSystem[0] }, { "model", computerSystem[1] }, { "serial_number", serial[0] }, { "hardware_uuid", Guid.TryParse(uuid[0], out parsedUuid) ? parsedUuid.ToString() : null }, { "processor", processor[0] }, { "ram_gb", detectedRam.HasValue ? (object)Math.Max(1, Math.Round(detectedRam.Value, MidpointRounding.AwayFromZero)) : null }, { "detected_ram_gib", detectedRam }, { "storage", storage }, { "operating_system", Clean(string.Join(" ", operatingSystem[0], operatingSystem[1])) }, { "first_windows_install_on", firstInstalledOn.HasValue ? firstInstalledOn.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null }, { "windows_install_on", installedOn.HasValue ? installedOn.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null }, { "graphics", graphics }, { "disks", disks }, { "installed_software", software }, { "software_truncated", softwareTruncated }
         };
     }
 
@@ -589,10 +589,10 @@ internal sealed class InventoryForm : Form
 
     private async Task Send()
     {
-        string receipt = code.Text.Trim();
+        string oneTimeCode = code.Text.Trim();
         // The checks short-circuit in screen order, so only the first failing field gets a message
         // and focus. The code must be 10 letters or digits, or 43 URL-safe Base64 characters.
-        if (!Require(person, !string.IsNullOrWhiteSpace(person.Text), "Escriu el nom de l’usuari habitual.") || !Require(office, !string.IsNullOrWhiteSpace(office.Text), "Escriu l’oficina o el departament.") || !Require(type, type.SelectedIndex >= 0, "Selecciona el tipus d’ordinador.") || !Require(code, Regex.IsMatch(receipt, @"\A(?:[A-Za-z0-9]{10}|[A-Za-z0-9_-]{43})\z"), "Comprova el codi temporal. Els codis nous tenen 10 caràcters, només lletres i números."))
+        if (!Require(person, !string.IsNullOrWhiteSpace(person.Text), "Escriu el nom de l’usuari habitual.") || !Require(office, !string.IsNullOrWhiteSpace(office.Text), "Escriu l’oficina o el departament.") || !Require(type, type.SelectedIndex >= 0, "Selecciona el tipus d’ordinador.") || !Require(code, Regex.IsMatch(oneTimeCode, @"\A(?:[A-Za-z0-9]{10}|[A-Za-z0-9_-]{43})\z"), "Comprova el codi temporal. Els codis nous tenen 10 caràcters, només lletres i números."))
             return;
         List<string> selectedAccessories = new List<string>();
         foreach (KeyValuePair<string, CheckBox> option in accessoryOptions)
@@ -611,7 +611,7 @@ internal sealed class InventoryForm : Form
             using (HttpClient client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(20) })
             using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, Environment.GetEnvironmentVariable("INVENTORY_ENDPOINT") ?? Endpoint))
             {
-                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", receipt);
+                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", oneTimeCode);
                 // Serialize throws if the JSON exceeds MaxPayload characters; the general catch
                 // below then shows the connection notice.
                 JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = MaxPayload };
