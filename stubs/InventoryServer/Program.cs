@@ -1,6 +1,6 @@
 /*
  * A stand-in for the inventory service, serving on 127.0.0.1 the one endpoint that the collector
- * posts to. Usage: InventoryServer PORT CODE... (or --urls http://127.0.0.1:PORT CODE...).
+ * posts to. Usage: InventoryServer PORT CODE...
  * Each CODE is a one-time code: a request whose bearer code is not one of them, or was already
  * used, gets 401; after 5 refused codes within a minute every request gets 429 until that minute
  * has passed. A body that is not the JSON object the collector sends gets 422. Otherwise the
@@ -25,14 +25,8 @@ internal static class Program
 
     private static void Main(string[] args)
     {
-        List<string> rest = args.ToList();
-        string port = rest[0];
-        if (port == "--urls")
-        {
-            port = new Uri(rest[1]).Port.ToString();
-            rest.RemoveAt(0);
-        }
-        HashSet<string> codes = new HashSet<string>(rest.Skip(1));
+        string port = args[0];
+        HashSet<string> codes = new HashSet<string>(args.Skip(1));
         List<DateTime> refused = new List<DateTime>();
         HttpListener listener = new HttpListener();
         listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
